@@ -59,10 +59,7 @@ namespace GalveMex.UsbHostService.Tests
         {
             var newFile = Path.GetTempFileName();
             File.WriteAllLines(newFile, PluggedDevices);
-            if (File.Exists(DevicesFile))
-                File.Replace(newFile, DevicesFile, null);
-            else
-                File.Move(newFile, DevicesFile);
+            File.Replace(newFile, DevicesFile, null);
         }
 
         public static void Plug(params string[] devices)
