@@ -23,9 +23,9 @@ namespace GalveMex.UsbHostService
 
         /// <summary>
         /// Keyed by UsbDeviceIdentifier.StringId(); read from the RX task and the event handlers
-        /// while service calls write to it, with no locking.
+        /// while service calls write to it, so it is a concurrent dictionary.
         /// </summary>
-        private Dictionary<string, DeviceItem> _deviceItems = new Dictionary<string, DeviceItem>();
+        private ConcurrentDictionary<string, DeviceItem> _deviceItems = new ConcurrentDictionary<string, DeviceItem>();
         private ConcurrentQueue<ReceivedDataItem> _receivedDataItemQueue=new ConcurrentQueue<ReceivedDataItem>();
 
         
@@ -147,7 +147,7 @@ namespace GalveMex.UsbHostService
                 {
                     _usbDeviceListener.FilterDeviceDefinitions.Remove(filterDeviceDefinition);
                 }
-                _deviceItems.Remove(removedKey);
+                _deviceItems.TryRemove(removedKey, out _);
             }
         }
 

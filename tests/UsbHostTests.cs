@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using GalveMex.Common.DataStructure.Wcf;
 using System.Threading;
 using Xunit;
 using static GalveMex.UsbHostService.Tests.UsbHostFixture;
@@ -66,6 +67,24 @@ namespace GalveMex.UsbHostService.Tests
             Assert.Equal(new byte[] { 1, 2, 3 }, items.Single(i => i.DeviceIdentifier == Second).Data);
             Assert.Equal(new byte[] { 4, 5 }, items.Single(i => i.DeviceIdentifier == Main).Data);
             Assert.Null(_service.TryGetReceivedDataItem());
+        }
+
+        [Fact]
+        public void Watching_and_removing_while_data_arrives_disturbs_no_read()
+        {
+            var faults = Printed("USB RX Thread Exception:");
+            var notPlugged = Enumerable.Range(0, 500).Select(i => Identifier(0x0483, 0x57FF, "Nowhere " + i)).ToList();
+            foreach (var watch in new Action<UsbDeviceIdentifier>[] { _service.AddDeviceToListeningList, UsbHost.GetInstance().RemoveDeviceFromListeningList })
+            {
+                foreach (var identifier in notPlugged)
+                {
+                    _service.SendPacket(new byte[] { 1 }, 1, Main);
+                    watch(identifier);
+                }
+            }
+
+            Assert.True(Echoes(Main));
+            Assert.Equal(faults, Printed("USB RX Thread Exception:"));
         }
 
         [Fact]
