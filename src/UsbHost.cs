@@ -252,13 +252,13 @@ namespace GalveMex.UsbHostService
             var def = device.ConnectedDeviceDefinition;
             UInt32 vid = def.VendorId ?? 0;
             UInt32 pid = def.ProductId ?? 0;
-            var displayName = def.DisplayName;
+            var displayName = def.DisplayName ?? "";
 
             foreach (var key in _deviceItems.Keys)
             {
-                // An empty registered name matches any display name; a null display name on the
-                // device throws here.
-                if ( vid == _deviceItems[key].DeviceIdentifier.Vid && pid == _deviceItems[key].DeviceIdentifier.Pid && displayName.StartsWith(_deviceItems[key].DeviceIdentifier.DeviceName))
+                // An empty or null registered name matches any display name; a device with no
+                // display name matches only those.
+                if ( vid == _deviceItems[key].DeviceIdentifier.Vid && pid == _deviceItems[key].DeviceIdentifier.Pid && displayName.StartsWith(_deviceItems[key].DeviceIdentifier.DeviceName ?? ""))
                 {
                     _deviceItems[key].UsbDevice = device;
                     return;

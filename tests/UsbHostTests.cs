@@ -35,12 +35,14 @@ namespace GalveMex.UsbHostService.Tests
             var notAPrefix = Identifier(0x0483, 0x5753, "Joint");
             var prefix = Identifier(0x0483, 0x5753, "Wrist");
             var emptyName = Identifier(0x0483, 0x5758, "");
-            Plug("0483 5753 Wrist Joint", "0483 5758 Gripper");
-            foreach (var identifier in new[] { wrongVid, wrongPid, notAPrefix, prefix, emptyName })
+            var noName = Identifier(0x0483, 0x575A, null);
+            Plug("0483 5753 Wrist Joint", "0483 5758 Gripper", "0483 575A Hand");
+            foreach (var identifier in new[] { wrongVid, wrongPid, notAPrefix, prefix, emptyName, noName })
                 _service.AddDeviceToListeningList(identifier);
 
             Assert.True(WaitBound(prefix));
             Assert.True(Echoes(emptyName));
+            Assert.True(Echoes(noName));
             // Watched but not bound, and not watched at all: the send is ignored.
             Assert.DoesNotContain(new[] { wrongVid, wrongPid, notAPrefix, Identifier(0x0483, 0x5753, "Wrist Joint") }, id => Echoes(id, 300));
         }
