@@ -200,11 +200,11 @@ namespace GalveMex.UsbHostService
                         // Blocks until one read finishes; the others stay stored on their items
                         // and are awaited again next pass.
                         var idx = Task.WaitAny(taskArray);
-                        var result = taskList[idx].Result;
 
-                        // Cleared before the result is used so the next pass starts a new read on
-                        // this device.
+                        // Cleared before the result is read, even if the read failed, so the next
+                        // pass starts a new read on this device.
                         deviceItemList[idx].ReadAsyncTask = null;
+                        var result = taskList[idx].Result;
 
 
                         // Only BytesRead bytes are copied, so the client never sees the unused
