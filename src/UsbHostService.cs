@@ -13,8 +13,8 @@ namespace GalveMex.UsbHostService
     public class UsbHostService : IUsbHostService
     {
         /// <summary>
-        /// Set once from the first client that registers a device; later clients never replace it,
-        /// so all data goes to that first channel.
+        /// Set from the first client that registers a device and kept while its channel is open;
+        /// once that channel is closed or faulted, the next client that registers replaces it.
         /// </summary>
         public static IUsbHostServiceCallback CallbackService { get; set; }
 
@@ -26,7 +26,7 @@ namespace GalveMex.UsbHostService
 
         public void AddDeviceToListeningList(UsbDeviceIdentifier identifier)
         {
-            if (CallbackService == null)
+            if (CallbackService == null || (CallbackService as ICommunicationObject)?.State > CommunicationState.Opened)
             {
                 // Captured here because this is the first call that makes received data relevant
                 // to the client.
