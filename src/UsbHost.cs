@@ -115,8 +115,10 @@ namespace GalveMex.UsbHostService
                 DisplayName = identifier.DeviceName
             };
 
-            // Re-adding the same identifier replaces the entry and drops any device already bound
-            // to it, but its filter is added to the listener again.
+            // Re-adding an identifier already watched keeps its entry, the device bound to it and
+            // its one filter.
+            if (_deviceItems.ContainsKey(identifier.StringId()))
+                return;
             _deviceItems[identifier.StringId()] = new DeviceItem()
             {
                 DeviceIdentifier = identifier,
@@ -140,8 +142,7 @@ namespace GalveMex.UsbHostService
 
             foreach (var removedKey in removedKeyList)
             {
-                // Only the filter stored in the current entry is removed, so duplicates added by
-                // repeated registration stay with the listener.
+                // The filter stored in the entry is the only one added for it.
                 var filterDeviceDefinition = _deviceItems[removedKey].FilterDeviceDefinition;
                 if (_usbDeviceListener.FilterDeviceDefinitions.Contains(filterDeviceDefinition))
                 {
