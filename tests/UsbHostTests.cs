@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GalveMex.Common.DataStructure.Wcf;
 using System.Threading;
+using GalveMex.Common.DataStructure.Wcf;
 using Xunit;
 using static GalveMex.UsbHostService.Tests.UsbHostFixture;
 
