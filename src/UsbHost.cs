@@ -18,7 +18,7 @@ namespace GalveMex.UsbHostService
         private static UsbHost _instance = new UsbHost();
         
 
-        private Device.Net.DeviceListener _usbDeviceListener = null;
+        private DeviceListener _usbDeviceListener = null;
         private bool _stoppingOrStopped = false;
 
         /// <summary>
@@ -56,7 +56,7 @@ namespace GalveMex.UsbHostService
             // Starts with an empty filter list; devices are watched only once added through
             // AddDeviceToListeningList. The 6000 is passed to the listener as its polling
             // interval.
-            _usbDeviceListener = new Device.Net.DeviceListener(new List<FilterDeviceDefinition>(), 6000)
+            _usbDeviceListener = new DeviceListener(new List<FilterDeviceDefinition>(), 6000)
             {
                 Logger = new DebugLogger()
             };
@@ -66,12 +66,12 @@ namespace GalveMex.UsbHostService
 
         }
 
-        public List<GalveMex.Common.DataStructure.Wcf.UsbDeviceIdentifier> GetConnectedDeviceDefinitions()
+        public List<UsbDeviceIdentifier> GetConnectedDeviceDefinitions()
         {
             return GetConnectedDeviceDefinitions(null);
         }
 
-        public List<GalveMex.Common.DataStructure.Wcf.UsbDeviceIdentifier> GetConnectedDeviceDefinitions(uint vid, uint pid, string displayName=null)
+        public List<UsbDeviceIdentifier> GetConnectedDeviceDefinitions(uint vid, uint pid, string displayName=null)
         {
             var filterDeviceDefinition = new FilterDeviceDefinition()
             {
@@ -84,17 +84,17 @@ namespace GalveMex.UsbHostService
         }
 
 
-        private List<GalveMex.Common.DataStructure.Wcf.UsbDeviceIdentifier> GetConnectedDeviceDefinitions(FilterDeviceDefinition filterDeviceDefinition)
+        private List<UsbDeviceIdentifier> GetConnectedDeviceDefinitions(FilterDeviceDefinition filterDeviceDefinition)
         {
             // Blocks the calling thread on the async query; running it on the thread pool avoids
             // resuming on the caller's context.
-            var task = Task.Run(async () => { return await DeviceManager.Current.GetConnectedDeviceDefinitionsAsync(filterDeviceDefinition); });
+            var task = Task.Run(() => DeviceManager.Current.GetConnectedDeviceDefinitionsAsync(filterDeviceDefinition));
             var defs = task.Result;
 
-            List<GalveMex.Common.DataStructure.Wcf.UsbDeviceIdentifier> retlist=new List<UsbDeviceIdentifier>();
+            List<UsbDeviceIdentifier> retlist=new List<UsbDeviceIdentifier>();
             foreach (var def in defs)
             {
-                retlist.Add(new GalveMex.Common.DataStructure.Wcf.UsbDeviceIdentifier()
+                retlist.Add(new UsbDeviceIdentifier()
                 {
                     Vid = (ushort) (def.VendorId ?? 0),
                     Pid = (ushort) (def.ProductId ?? 0),
@@ -105,13 +105,13 @@ namespace GalveMex.UsbHostService
             return retlist;
         }
 
-        public void AddDeviceToListeningList(GalveMex.Common.DataStructure.Wcf.UsbDeviceIdentifier identifier)
+        public void AddDeviceToListeningList(UsbDeviceIdentifier identifier)
         {
             var filterDeviceDefinition = new FilterDeviceDefinition()
             {
                 DeviceType = DeviceType.Hid,
-                VendorId = (uint)identifier.Vid,
-                ProductId = (uint)identifier.Pid,
+                VendorId = identifier.Vid,
+                ProductId = identifier.Pid,
                 DisplayName = identifier.DeviceName
             };
 
@@ -129,7 +129,7 @@ namespace GalveMex.UsbHostService
             _usbDeviceListener.FilterDeviceDefinitions.Add(filterDeviceDefinition);
         }
 
-        public void RemoveDeviceFromListeningList(GalveMex.Common.DataStructure.Wcf.UsbDeviceIdentifier targetIdentifier)
+        public void RemoveDeviceFromListeningList(UsbDeviceIdentifier targetIdentifier)
         {
             List<string> removedKeyList=new List<string>();
             foreach (var key in _deviceItems.Keys)
@@ -294,7 +294,6 @@ namespace GalveMex.UsbHostService
         {
 
             Console.Write("[[[");
-#pragma warning disable 4014
             Console.Write("A");
             if (!_deviceItems.ContainsKey(targetUsbDeviceIdentifier.StringId()))
                 return;
