@@ -197,10 +197,9 @@ namespace GalveMex.UsbHostService
 
                         if (_stoppingOrStopped) continue;
 
-                        var taskArray = taskList.ToArray();
                         // Blocks until one read finishes; the others stay stored on their items
                         // and are awaited again next pass.
-                        var idx = Task.WaitAny(taskArray);
+                        var idx = Task.WaitAny(taskList.ToArray());
 
                         // Cleared before the result is read, even if the read failed, so the next
                         // pass starts a new read on this device.
