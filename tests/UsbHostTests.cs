@@ -9,7 +9,7 @@ using static GalveMex.UsbHostService.Tests.UsbHostFixture;
 namespace GalveMex.UsbHostService.Tests
 {
     /// <summary>
-    /// The jobs through UsbHostService and the one UsbHost of the process, on the stand-in devices.
+    /// Calls through UsbHostService and the one UsbHost of the process, on the stand-in devices.
     /// </summary>
     [Collection("UsbHost")]
     public class UsbHostTests
@@ -57,7 +57,7 @@ namespace GalveMex.UsbHostService.Tests
 
             _service.SendPacket(new byte[] { 1, 2, 3 }, 3, Second);
             _service.SendPacket(new byte[] { 4, 5 }, 2, Main);
-            var items = new List<Common.DataStructure.Wcf.ReceivedDataItem>();
+            var items = new List<ReceivedDataItem>();
             var deadline = DateTime.Now.AddSeconds(2);
             while (items.Count < 2 && DateTime.Now < deadline)
             {
